@@ -222,9 +222,9 @@ namespace Melmedex.MultiphysicsCoupling.Wrappers
 
         public void CloseResultFile()
         {
-            // Returns silently when there is no path, the file no longer exists on disk, or
-            // nothing is open.
-            if (this.path == null || !File.Exists(this.path) || !(this.fileIsOpen))
+            // Returns silently when there is no path or nothing is open. A file deleted on disk
+            // still has its native instance closed.
+            if (this.path == null || !(this.fileIsOpen))
                 return;
 
             lock (this)
@@ -263,7 +263,7 @@ namespace Melmedex.MultiphysicsCoupling.Wrappers
         {
             string[] result;
             // An empty array is cached like any other answer and is not queried again.
-            if (this.levels.TryGetValue(chartableDataName, out result)) 
+            lock (this.levels) if (this.levels.TryGetValue(chartableDataName, out result)) 
                 return result;
 
             if(!this.fileIsOpen) this.OpenResultFile(this.Path);
@@ -293,7 +293,7 @@ namespace Melmedex.MultiphysicsCoupling.Wrappers
         public string[] GetLevelDataNamesByLevel(string level)
         {
             string[] result;
-            if (this.levelDataNames.TryGetValue(level, out result))
+            lock (this.levelDataNames) if (this.levelDataNames.TryGetValue(level, out result))
                 return result;
 
             if(!this.fileIsOpen) this.OpenResultFile(this.Path);
@@ -337,7 +337,7 @@ namespace Melmedex.MultiphysicsCoupling.Wrappers
         {
             // The raw answer is cached, including an empty string or "NULL" for a level without a
             // parent.
-            if (this.parentLevels.ContainsKey(level)) return this.parentLevels[level];
+            lock (this.parentLevels) if (this.parentLevels.ContainsKey(level)) return this.parentLevels[level];
 
             if(!this.fileIsOpen) this.OpenResultFile(this.Path);
             
@@ -357,7 +357,7 @@ namespace Melmedex.MultiphysicsCoupling.Wrappers
         public string[] GetChildLevelNames(string level)
         {
             string[] result;
-            if (this.childLevels.TryGetValue(level, out result))
+            lock (this.childLevels) if (this.childLevels.TryGetValue(level, out result))
                 return result;
 
             if(!this.fileIsOpen) this.OpenResultFile(this.Path);
@@ -637,10 +637,10 @@ namespace Melmedex.MultiphysicsCoupling.Wrappers
             {
                 this.CloseResultFile();
                 this.variables = null;
-                this.levels.Clear();
-                this.parentLevels.Clear();
-                this.childLevels.Clear();
-                this.levelDataNames.Clear();
+                lock (this.levels) this.levels.Clear();
+                lock (this.parentLevels) this.parentLevels.Clear();
+                lock (this.childLevels) this.childLevels.Clear();
+                lock (this.levelDataNames) this.levelDataNames.Clear();
             } 
         }
         #endregion

@@ -151,5 +151,15 @@ namespace Melmedex.MultiphysicsCoupling.Wrappers.Tests
             Assert.Equal(new[] { "Residual", "Other" }, results.GetChartableDataNames());
             Assert.Equal(new[] { "Step" }, results.GetLevelNamesByChartableData("Residual"));
         }
+
+        [Fact]
+        public void AFileDeletedWhileOpenIsClosedBeforeTheNextOneOpens()
+        {
+            using var results = Open(TwoSteps);
+            File.Delete(results.Path);
+
+            results.OpenResultFile(Write("step 7\n"));
+            Assert.Equal(7, results.GetResultStep());
+        }
     }
 }
