@@ -140,12 +140,12 @@ namespace Melmedex.MultiphysicsCoupling.Wrappers
         /// </summary>
         public override bool ValidateFormat()
         {
-            List<string> fieldNamesBSTRColl;
-            List<int> meshIDIntCollAns;
-            GetFieldIdentifiers(out meshIDIntCollAns, out fieldNamesBSTRColl);
+            List<string> fieldIdentifiers;
+            List<int> meshIDsIntColl;
+            GetFieldIdentifiers(out meshIDsIntColl, out fieldIdentifiers);
 
             // Iterate through region identifiers and check that every one of them is an AXDT file
-            foreach (var identifierId in meshIDIntCollAns)
+            foreach (var identifierId in meshIDsIntColl)
             {
                 try
                 {
@@ -280,10 +280,10 @@ namespace Melmedex.MultiphysicsCoupling.Wrappers
         public override void GetVariablesForMeshID(int id, out List<string> variables, out List<int> transferTypes, out List<int> variableTypes)
         {
             List<int> meshIDsIntColl;
-            List<string> fieldNamesBSTRColl;
+            List<string> fieldIdentifiers;
             // The sorted id list is needed so that id matches an id from GetFieldIdentifiers,
             // which is a sorted index and not a position in the file.
-            GetFieldIdentifiers(out meshIDsIntColl, out fieldNamesBSTRColl);
+            GetFieldIdentifiers(out meshIDsIntColl, out fieldIdentifiers);
             variables = null;
             transferTypes = null;
             variableTypes = null;
@@ -316,7 +316,7 @@ namespace Melmedex.MultiphysicsCoupling.Wrappers
                         // identifiers, IndexOf always gives the first match, so later duplicates
                         // may match the wrong id. A node whose name is not in the list makes
                         // IndexOf return -1, which throws.
-                        if (meshIDsIntColl[fieldNamesBSTRColl.IndexOf(regionName)] == id)
+                        if (meshIDsIntColl[fieldIdentifiers.IndexOf(regionName)] == id)
                         {
                             variables = new List<string>();
                             transferTypes = new List<int>();

@@ -369,10 +369,10 @@ namespace Melmedex.MultiphysicsCoupling.Wrappers
 
             // Split the same way as the other name lists: ";" separators, empty entries dropped,
             // first "NULL" removed.
-            List<string> resultasStrings = new List<string>(retValue.Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries));
-            resultasStrings.Remove("NULL");
+            List<string> resultAsStrings = new List<string>(retValue.Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries));
+            resultAsStrings.Remove("NULL");
 
-            result = resultasStrings.ToArray();
+            result = resultAsStrings.ToArray();
 
             lock (this.childLevels)
                 if (this.childLevels.ContainsKey(level)) this.childLevels[level] = result;
@@ -480,11 +480,11 @@ namespace Melmedex.MultiphysicsCoupling.Wrappers
         {
             string result = string.Empty;
             StringBuilder sb = new StringBuilder(SCResultFile.MAXLEN + 1);
-            int newLinePos = 0;
+            int offset = 0;
             while (true)
             {
-                int errCode = GetLastErrorDescription(this.id, sb, newLinePos, sb.Capacity);
-                newLinePos += sb.Capacity;
+                int errCode = GetLastErrorDescription(this.id, sb, offset, sb.Capacity);
+                offset += sb.Capacity;
                 result += sb.ToString();
 
                 if (errCode <= 0) break;
