@@ -38,17 +38,17 @@ namespace Melmedex.MultiphysicsCoupling.Wrappers
 		{
 			var PhysicalTypeDictionary = new Dictionary<int, string>
 			{
-				{1, "Temperature"},
-				{2, "Heat Transfer Coefficient"},
-				{9, "Heat Rate"}
+				{(int)LocalMappingVariableType.MappingTransferTemperature, "Temperature"},
+				{(int)LocalMappingVariableType.MappingTransferConvectionCoefficient, "Heat Transfer Coefficient"},
+				{(int)LocalMappingVariableType.MappingTransferHeatRate, "Heat Rate"}
 			};
 			// Length (7) and Force (10) are added only when the environment variable is exactly
 			// "1". Any other value, or an unset variable, leaves just ids 1, 2 and 9.
 			string ansSCAlphaFeatures = System.Environment.GetEnvironmentVariable("MELMEDEX_SC_ALPHA_FEATURES");
 			if (ansSCAlphaFeatures != null && ansSCAlphaFeatures == "1")
 			{
-				PhysicalTypeDictionary.Add(7, "Length");
-				PhysicalTypeDictionary.Add(10, "Force");
+				PhysicalTypeDictionary.Add((int)LocalMappingVariableType.MappingTransferDisplacements, "Length");
+				PhysicalTypeDictionary.Add((int)LocalMappingVariableType.MappingTransferForce, "Force");
 			}
 			return PhysicalTypeDictionary;
 		}
